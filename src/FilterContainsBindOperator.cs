@@ -630,11 +630,11 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                     string op = "UNION \n";
 
-                    // Several tables can yield the same product, so UNION ALL keeps every row and
-                    // the outer MAX picks the best. With a single table, a plain UNION with no
-                    // outer grouping is used. Branches below set UseUnion again whenever they add
-                    // extra SELECTs.
-                    bool UseUnion = fullTextTabs.Count > 1;
+                    // Several tables or LIKE parameters can yield the same product, so UNION ALL
+                    // keeps every row and the outer MAX picks the best. With a single one, a plain
+                    // UNION with no outer grouping is used. Branches below set UseUnion again
+                    // whenever they add extra SELECTs.
+                    bool UseUnion = fullTextTabs.Count + likeSearchParams.Count > 1;
 
                     // This placeholder marks where the outer "Select intIDProductBase, Max(Rank) …
                     // from (" goes. It is resolved only after the loop, once it is known whether
@@ -1020,6 +1020,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             // "{SelectMaxRank}" placeholder alone makes it non-empty, so this
                             // always emits op.
                             if (result.Length > 0) result.Append(op ?? "");
+                            UseUnion = true;
 
                             if (ProductLangTextSearch)
                             {
@@ -1069,7 +1070,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                                     if (filterExtended)
                                     {
-                                        result.Append("   INNER JOIN Product ON Product.intIDProductBase=DefKeyTable.[Key] \n");
+                                        result.Append("   INNER JOIN Product ON Product.intIDProductBase=DefLA.intIDProductBase \n");
                                         result.Append("   INNER JOIN ProductBase ON Product.intIDProductBase=ProductBase.intIDProductBase \n");
                                     }
 

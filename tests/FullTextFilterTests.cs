@@ -12,6 +12,7 @@ namespace DynamicSqlFullText.Tests
         private static readonly ConstraintDef ProductDescription = new ConstraintDef { Name = "ProductDescription" };
         private static readonly ConstraintDef CatalogueNumber = new ConstraintDef { Name = "CatalogueNumber" };
         private static readonly ConstraintDef ProductParam = new ConstraintDef { Name = "ProductParam" };
+        private static readonly ConstraintDef ManufacturerName = new ConstraintDef { Name = "ManufacturerName" };
 
         private static List<AvailableWhereConstraint> AvailConstrs()
         {
@@ -20,7 +21,8 @@ namespace DynamicSqlFullText.Tests
                 new QueryConstraint { Constraint = "ProductName", FullTextExpression = "ProductBaseLangAttrs.strName", DefLangTable = "DefLangAttrs", DefLangCondition = "DefLangAttrs.bitDefault = 1" },
                 new QueryConstraint { Constraint = "ProductDescription", FullTextExpression = "ProductBaseLangAttrs.strDescription" },
                 new QueryConstraint { Constraint = "CatalogueNumber", FullTextExpression = "ProductBase.strCatalogueNumber" },
-                new QueryConstraint { Constraint = "ProductParam", FullTextExpression = "PropertyTextValueLangAttrs.strValue" }
+                new QueryConstraint { Constraint = "ProductParam", FullTextExpression = "PropertyTextValueLangAttrs.strValue" },
+                new QueryConstraint { Constraint = "ManufacturerName", FullTextExpression = "Manufacturer.strName" }
             };
         }
 
@@ -87,6 +89,14 @@ namespace DynamicSqlFullText.Tests
             Assert.Contains("KeyTable.RANK * 5 as Rank", sql);
             Assert.Contains("UNION ALL \n", sql);
             Assert.EndsWith("  ) as T1 \n   GROUP BY intIDProductBase \n ) as FTResult ON FTResult.intIDProductBase = ProductBase.intIDProductBase", sql);
+
+            // One table searched in Czech gets the English SELECT too, so it is grouped as well.
+            FilterBindOperator manufacturerRoot = new FilterBindOperator(null);
+            AddContains(manufacturerRoot, new WhereFilterValue(ManufacturerName, "kolo"));
+            string manufacturer = manufacturerRoot.ToDynSqlJoin(AvailConstrs(), false, false, true, 0, null, "kolo");
+
+            Assert.Contains("CONTAINSTABLE(Manufacturer, (strName),'kolo', LANGUAGE 'English') as KeyTable", manufacturer);
+            Assert.StartsWith("-- fulltext join \n INNER JOIN (Select intIDProductBase, Max(Rank) as Rank from ( \n", manufacturer);
         }
 
         [Fact]
@@ -108,6 +118,14 @@ namespace DynamicSqlFullText.Tests
             Assert.Contains("Property_ISObject.strExternalID='COLOR'", param);
             Assert.Contains(" WHERE PropertyTextValueLangAttrs.strValue like 'red'\n", param);
             Assert.EndsWith(") as FTResult ON FTResult.intIDProductBase = ProductBase.intIDProductBase", param);
+
+            // A LIKE value and a full-text value of parameters are two SELECTs under the outer MAX.
+            FilterBindOperator twoParamsRoot = new FilterBindOperator(null);
+            AddContains(twoParamsRoot, new WhereFilterValue(ProductParam, "_red_") { ParamUID = "COLOR" }, new WhereFilterValue(ProductParam, "cotton") { ParamUID = "MATERIAL" });
+            string twoParams = Join(twoParamsRoot, new FulltextOptions(), "red");
+
+            Assert.StartsWith("-- fulltext join \n INNER JOIN (Select intIDProductBase, Max(Rank) as Rank from ( \n  -- hledani v parametru operatorem LIKE", twoParams);
+            Assert.Contains("UNION ALL \n  -- fulltextove hledani v parametru", twoParams);
         }
 
         [Fact]
@@ -141,6 +159,12 @@ namespace DynamicSqlFullText.Tests
             Assert.Contains("INNER JOIN ProductLangTextSearch ON ProductLangTextSearch.intIDLangTextSearch = KeyTable.[Key]", sql);
             Assert.Contains("IsNull(ProductBaseLangAttrs.datChangedOn, ProductBaseLangAttrs.datInsertedOn) > '2026-12-01 08:30:00'", sql);
             Assert.DoesNotContain("--hledani v zakladnim jazyce", sql);
+
+            // A rank setting on Product columns joins Product by the default-language row's product base.
+            string extended = Join(root, new FulltextOptions { RankSetting = new FulltextRankSetting { PreferInStore = true } }, "kolo");
+
+            Assert.Contains("INNER JOIN Product ON Product.intIDProductBase=DefLA.intIDProductBase", extended);
+            Assert.DoesNotContain("=DefKeyTable.[Key]", extended);
         }
 
         [Fact]
