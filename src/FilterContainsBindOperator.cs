@@ -516,11 +516,10 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         // other value becomes a full-text search restricted to that parameter.
                         if (tabName.ToLower() == "propertytextvaluelangattrs")
                         {
-                            if (firstValue.StartsWith("_") && firstValue.EndsWith("_"))
+                            if (firstValue.Length > 1 && firstValue.StartsWith("_") && firstValue.EndsWith("_"))
                             {
                                 // This strips the first and last characters. A value of "_" alone
-                                // has length 1, which makes Substring throw because the length
-                                // becomes -1.
+                                // is taken as a prefix search below.
                                 firstValue = firstValue.Substring(1, firstValue.Length - 2);
                                 likeSearchParams.Add(new LikeSearchParameter(filterValue.ParamUID, firstValue, EnumLikeSearchMode.EXACTMATCH, false));
                                 continue;
@@ -547,7 +546,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         // without a prefix fall through to the normal full-text handling.
                         if (filterValue.ConstraintConfig.Name.ToLower() == "productparamascode")
                         {
-                            if (firstValue.StartsWith("_") && firstValue.EndsWith("_"))
+                            if (firstValue.Length > 1 && firstValue.StartsWith("_") && firstValue.EndsWith("_"))
                             {
                                 firstValue = firstValue.Substring(1, firstValue.Length - 2);
                                 likeSearchParams.Add(new LikeSearchParameter(filterValue.ParamUID, firstValue, EnumLikeSearchMode.EXACTMATCH, true));
@@ -686,7 +685,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         // becomes 'abc%'. A value with no "*" is matched exactly by LIKE.
                         string likeCode = WhereFilterValue.ToSqlValue(likeValue.Replace("*", "%"), "varchar", false);
                         if (likeSearch.RemoveSeparators)                        
-                            result.Append(" WHERE Replace(Replace(Replace(Replace(Replace(Replace(Replace(PropertyTextValueLangAttrs.strValue,'-',''),',',''),'.',''),'/',''),'*',''),':',''),' ','') like " + likeCode + "\n");                        
+                            result.Append(" WHERE Replace(Replace(Replace(Replace(Replace(Replace(Replace(Replace(Replace(Replace(Replace(PropertyTextValueLangAttrs.strValue,'-',''),',',''),'.',''),'/',''),'*',''),':',''),' ',''),'#',''),'(',''),')',''),'+','') like " + likeCode + "\n");                        
                         else
                             result.Append(" WHERE PropertyTextValueLangAttrs.strValue like " + likeCode + "\n");
 
@@ -1429,7 +1428,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                 if (rankSetting.SuppressCustomSign1)
                 {
-                    result = result + " - CASE WHEN strName = " + StrToSqlValue(searchPhrase) + " OR " + rankSetting.CustomSign1SqlExpression + " = 1 THEN 20000 ELSE 0 END";
+                    result = result + " - CASE WHEN strName = " + StrToSqlValue(searchPhrase) + " OR " + rankSetting.CustomSign1SqlExpression + " = 0 THEN 0 ELSE 20000 END";
                 }
 
                 // This discards everything built so far. Name matches give 1000000 or 900000 and
@@ -1520,7 +1519,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                 if (rankSetting.SuppressCustomSign1)
                 {
-                    // Unlike the single-term branch, this subtracts 10000 when the flag is not 0,
+                    // Half the single-term penalty: this subtracts 10000 when the flag is not 0,
                     // that is, for flagged products.
                     result = result + " - CASE WHEN strName = " + StrToSqlValue(searchPhrase) + " OR " + rankSetting.CustomSign1SqlExpression + " = 0 THEN 0 ELSE 10000 END";
                 }
