@@ -140,15 +140,13 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             // filter, not a value per table.
                             firstValue = filterValue.Value.ToString();
 
-                            WhereFilterValue wfv = filterValue;
-                            BusinessConfig.AvailableWhereConstraint availContraint = filterValue.GetAvailConstraint(availConstrs);
-                            BusinessConfig.QueryConstraint tableConstraint = (BusinessConfig.QueryConstraint)availContraint;
+                            BusinessConfig.QueryConstraint tableConstraint = (BusinessConfig.QueryConstraint)filterValue.GetAvailConstraint(availConstrs);
 
                             defLangCond = tableConstraint.GetFullTextExpression();
 
                             //zjistit definici k nalezeni jazyka
                             tabValue = string.Empty;
-                            if (wfv.ConstraintConfig.IsLangTextConstraint())
+                            if (filterValue.ConstraintConfig.IsLangTextConstraint())
                             {
                                 tabValue = tableConstraint.GetDefLangTable();
                                 //ta je stejna pro vsechny a zde se vladne v jednom where, takze jen preposiluju.
@@ -327,8 +325,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
             {
                 if (f is WhereFilterValue)
                 {
-                    WhereFilterValue wf = f as WhereFilterValue;
-                    result.Add(wf);
+                    result.Add(f as WhereFilterValue);
                 }
 
                 if (f is FilterBindOperator)
@@ -427,15 +424,13 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                     firstValue = filterValue.Value.ToString();
                     valueAsParameter = filterValue.ValueAsParameter;
 
-                    WhereFilterValue wfv = filterValue;
-                    BusinessConfig.AvailableWhereConstraint availContraint = filterValue.GetAvailConstraint(availConstrs);
-                    BusinessConfig.QueryConstraint tableConstraint = (BusinessConfig.QueryConstraint)availContraint;
+                    BusinessConfig.QueryConstraint tableConstraint = (BusinessConfig.QueryConstraint)filterValue.GetAvailConstraint(availConstrs);
 
                     defLangCond = tableConstraint.GetFullTextExpression();
 
                     //zjistit definici k nalezeni jazyka
                     tabValue = string.Empty;
-                    if (wfv.ConstraintConfig.IsLangTextConstraint())
+                    if (filterValue.ConstraintConfig.IsLangTextConstraint())
                     {
                         tabValue = tableConstraint.GetDefLangTable();
                         //ta je stejna pro vsechny a zde se vladne v jednom where, takze jen preposiluju.
@@ -725,8 +720,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             string rankMultiplier = "2";
                             if (idx < tabName.Length - 2)
                             {
-                                string rankStr = string.Empty;
-                                rankStr = tabName.Substring(idx + 2);
+                                string rankStr = tabName.Substring(idx + 2);
                                 if (!string.IsNullOrEmpty(rankStr) && rankStr.Contains("$$"))
                                 {
                                     int idx2 = rankStr.IndexOf("$$");
@@ -734,7 +728,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                 }
                             }
                             tabName = tabName.Substring(0, idx);
-                            tabRankMultiplier = " * " + rankMultiplier ?? "";
+                            tabRankMultiplier = " * " + rankMultiplier;
                         }
 
                         //nastavení systémových volieb hodnocení
@@ -993,7 +987,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                 result.Append("ProductBaseLangAttrs, ");
                                 result.Append("(" + tabValue + "),");
                                 result.Append(searchValue);
-                                result.Append(", LANGUAGE " + Language ?? "");
+                                result.Append(", LANGUAGE " + Language);
                                 result.Append(") as DefKeyTable  \n");
                                 result.Append("    INNER JOIN ProductBaseLangAttrs as DefLA ON DefLA.intIDRow = DefKeyTable.[Key] and DefLA.intIDLanguage={DEFAULTLANGUAGEID} \n");
                                 result.Append("    LEFT JOIN ProductBaseLangAttrs as LA ON LA.intIDProductBase = DefLA.intIDProductBase and LA.intIDLanguage={CURRENTLANGUAGEID} \n");
@@ -1018,7 +1012,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             // The separator is added whenever the builder is not empty. The
                             // "{SelectMaxRank}" placeholder alone makes it non-empty, so this
                             // always emits op.
-                            if (result.Length > 0) result.Append(op ?? "");
+                            if (result.Length > 0) result.Append(op);
                             UseUnion = true;
 
                             if (ProductLangTextSearch)
@@ -1096,11 +1090,9 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         // when several table keys share it.
                         if (ProductLangTextSearch && FullTextSearchInGroup)
                         {
-                            string ftValueToLower = tabValueToLower;
-
-                            if (!fullTextTabIDTMP.ContainsKey(ftValueToLower))
+                            if (!fullTextTabIDTMP.ContainsKey(tabValueToLower))
                             {
-                                fullTextTabIDTMP.Add(ftValueToLower, true);
+                                fullTextTabIDTMP.Add(tabValueToLower, true);
                                 if (result.Length > 0) result.Append(op + " -- hledani v textovem poli variant \n");
                                 // This replaces the multiplier from the table key, so variant text
                                 // hits are always weighted by 2.
@@ -1192,7 +1184,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                     // them.
                                     if (rankNeeded)
                                     {
-                                        innerCatNumRank = getCatNumRankField(cleanValue, true) ?? "";
+                                        innerCatNumRank = getCatNumRankField(cleanValue, true);
                                         catNumGroup = ", strCatalogueNumber";
                                     }
                                     else innerCatNumRank = "0";
@@ -1247,7 +1239,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                     string eanGroup = string.Empty;
                                     if (rankNeeded)
                                     {
-                                        innerEANRank = getEANRankField(cleanValue, true, "BandedProduct") ?? "";
+                                        innerEANRank = getEANRankField(cleanValue, true, "BandedProduct");
                                         eanGroup = ", BandedProduct.strEAN";
                                     }
                                     else { innerEANRank = "0"; }
@@ -1295,7 +1287,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                     string pnGroup = string.Empty;
                                     if (rankNeeded)
                                     {
-                                        innerPNRank = getProductNoRankField(cleanValue, true, "BandedProduct") ?? "";
+                                        innerPNRank = getProductNoRankField(cleanValue, true, "BandedProduct");
                                         pnGroup = ", strProductNo";
                                     }
                                     else innerPNRank = "0";
@@ -1489,8 +1481,6 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                     if (!string.IsNullOrEmpty(result)) result = result + " + ";
                     result = result + getRankFieldByProductNameForValue(rankField, fieldValue, rankSetting) + " / " + fieldValues.Count.ToString();
                 }
-
-                string fufullSearchValue = string.Join(" ", fieldValues);
 
                 if (!rankSetting.FlatRankForName)
                 {
