@@ -102,7 +102,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                 Hashtable fullTextTabValues = new Hashtable();
                 Dictionary<string, string> tableLangConditions = new Dictionary<string, string>();
 
-                string defLangCond;
+                string fullTextExpression;
                 string[] tabSplit;
 
                 string tabName;
@@ -142,7 +142,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                             BusinessConfig.QueryConstraint tableConstraint = (BusinessConfig.QueryConstraint)filterValue.GetAvailConstraint(availConstrs);
 
-                            defLangCond = tableConstraint.GetFullTextExpression();
+                            fullTextExpression = tableConstraint.GetFullTextExpression();
 
                             //zjistit definici k nalezeni jazyka
                             tabValue = string.Empty;
@@ -161,7 +161,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             // "ProductBase.strName" the key is "ProductBase". A bare field is
                             // stored under the empty-string key, so it goes into a CONTAINS with
                             // no table prefix.
-                            tabSplit = defLangCond.Split(chrDelimiter, StringSplitOptions.RemoveEmptyEntries);
+                            tabSplit = fullTextExpression.Split(chrDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
                             if (tabSplit.Length > 1)
                             {
@@ -173,11 +173,11 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                     // The stored value is the whole qualified expression, not only
                                     // the field name. CONTAINS then gets a list such as
                                     // "(ProductBase.strName,ProductBase.strDescription)".
-                                    fullTextTabs.Add(tabName, defLangCond);
+                                    fullTextTabs.Add(tabName, fullTextExpression);
                                 }
                                 else
                                 {
-                                    fullTextTabs[tabName] = fullTextTabs[tabName] + "," + defLangCond;
+                                    fullTextTabs[tabName] = fullTextTabs[tabName] + "," + fullTextExpression;
                                 }
                             }
                             else
@@ -187,11 +187,11 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                                 if (!fullTextTabs.Contains(tabName))
                                 {
-                                    fullTextTabs.Add(tabName, defLangCond);
+                                    fullTextTabs.Add(tabName, fullTextExpression);
                                 }
                                 else
                                 {
-                                    fullTextTabs[tabName] = fullTextTabs[tabName] + "," + defLangCond;
+                                    fullTextTabs[tabName] = fullTextTabs[tabName] + "," + fullTextExpression;
                                 }
                             }
 
@@ -200,9 +200,9 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                                 // The same field is also recorded against the default-language
                                 // table. This lets text held only in the default language match
                                 // when the current export has no text.
-                                string defLangCondition1 = tabValue + '.' + fieldName;
-                                if (!fullTextTabValues.ContainsKey(tabValue)) fullTextTabValues.Add(tabValue, defLangCondition1);
-                                else fullTextTabValues[tabValue] = fullTextTabValues[tabValue] + "," + defLangCondition1;
+                                string defLangField = tabValue + '.' + fieldName;
+                                if (!fullTextTabValues.ContainsKey(tabValue)) fullTextTabValues.Add(tabValue, defLangField);
+                                else fullTextTabValues[tabValue] = fullTextTabValues[tabValue] + "," + defLangField;
 
                             }
                         }
@@ -388,11 +388,11 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                 Hashtable fullTextTabs = new Hashtable();
                 Hashtable fullTextTabValues = new Hashtable();
                 Dictionary<string, string> tableLangConditions = new Dictionary<string, string>();
-                Dictionary<string, string> proParamVals = new Dictionary<string, string>();
+                Dictionary<string, string> tableSearchValues = new Dictionary<string, string>();
                 List<string> proParamFts = new List<string>();
                 List<LikeSearchParameter> likeSearchParams = new List<LikeSearchParameter>();
 
-                string defLangCond;
+                string fullTextExpression;
                 string[] tabSplit;
 
                 string tabName;
@@ -426,7 +426,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                     BusinessConfig.QueryConstraint tableConstraint = (BusinessConfig.QueryConstraint)filterValue.GetAvailConstraint(availConstrs);
 
-                    defLangCond = tableConstraint.GetFullTextExpression();
+                    fullTextExpression = tableConstraint.GetFullTextExpression();
 
                     //zjistit definici k nalezeni jazyka
                     tabValue = string.Empty;
@@ -441,7 +441,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         }
                     }
 
-                    tabSplit = defLangCond.Split(chrDelimiter, StringSplitOptions.RemoveEmptyEntries);
+                    tabSplit = fullTextExpression.Split(chrDelimiter, StringSplitOptions.RemoveEmptyEntries);
 
                     if (tabSplit.Length > 1)
                     {
@@ -561,12 +561,12 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         }
                         
                         // The first filter that creates a table key also fixes that table's search
-                        // value in proParamVals. Later filters on the same table only add fields
+                        // value in tableSearchValues. Later filters on the same table only add fields
                         // and are searched with that first value.
                         if (!fullTextTabs.Contains(tableName))
                         {
                             fullTextTabs.Add(tableName, fieldName);
-                            proParamVals.Add(tableName, firstValue);
+                            tableSearchValues.Add(tableName, firstValue);
                         }
                         else if (fullTextTabs[tableName].ToString() != fieldName)
                         {
@@ -578,7 +578,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             if (!fullTextTabs.Contains(tabName))
                             {
                                 fullTextTabs.Add(tabName, fieldName);
-                                proParamVals.Add(tabName, firstValue);
+                                tableSearchValues.Add(tabName, firstValue);
                             }
                             else
                             {
@@ -594,7 +594,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         if (!fullTextTabs.Contains(tabName))
                         {
                             fullTextTabs.Add(tabName, fieldName);
-                            proParamVals.Add(tabName, firstValue);
+                            tableSearchValues.Add(tabName, firstValue);
 
                         }
                         else
@@ -607,14 +607,14 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                     {
                         // Qualified with the default-language table, matching ToDynSql. Stored for
                         // parity, although no SELECT in this method reads fullTextTabValues.
-                        string defLangCondition1 = tabValue + '.' + fieldName;
-                        if (!fullTextTabValues.ContainsKey(tabValue)) fullTextTabValues.Add(tabValue, defLangCondition1);
-                        else fullTextTabValues[tabValue] = fullTextTabValues[tabValue] + "," + defLangCondition1;
+                        string defLangField = tabValue + '.' + fieldName;
+                        if (!fullTextTabValues.ContainsKey(tabValue)) fullTextTabValues.Add(tabValue, defLangField);
+                        else fullTextTabValues[tabValue] = fullTextTabValues[tabValue] + "," + defLangField;
 
                     }
                 }
 
-                Dictionary<string, bool> fullTextTabIDTMP = new Dictionary<string, bool>();
+                Dictionary<string, bool> variantSearchedFields = new Dictionary<string, bool>();
 
                 // LIKE parameters alone are enough to emit the join, even when no full-text table
                 // was collected.
@@ -699,9 +699,9 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                         // The value recorded for this table key is used. Otherwise the last
                         // filter's value is used.
-                        if (proParamVals.ContainsKey(tabName))
+                        if (tableSearchValues.ContainsKey(tabName))
                         {
-                            firstFTValue = proParamVals[tabName];
+                            firstFTValue = tableSearchValues[tabName];
                         }
 
                         bool rankByProductName = true;
@@ -1007,7 +1007,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                         if (Language.ToUpper() != "ENGLISH" && anyMatchDone == false)
                         {
                             //pustit pro jistotu vyhledani i podle anglicke verze 
-                            bool allCases = false;
+                            bool manufacturerJoin = false;
 
                             // The separator is added whenever the builder is not empty. The
                             // "{SelectMaxRank}" placeholder alone makes it non-empty, so this
@@ -1029,7 +1029,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             else if (tabName.ToLower() == "manufacturer")
                             {
                                 result.Append(" Select Product.intIDProductBase, KeyTable.RANK" + tabRankMultiplier + " as Rank from Product INNER JOIN CONTAINSTABLE(");
-                                allCases = true;
+                                manufacturerJoin = true;
                             }
                             else result.Append("  Select KeyTable.[Key] as intIDProductBase, KeyTable.RANK" + tabRankMultiplier + " as Rank from CONTAINSTABLE(");
 
@@ -1038,7 +1038,7 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                             result.Append(searchValue);
                             result.Append(", LANGUAGE 'English') as KeyTable \n");
 
-                            if (allCases) result.Append("  ON Product.intID" + tabName + " = KeyTable.[Key] \n");
+                            if (manufacturerJoin) result.Append("  ON Product.intID" + tabName + " = KeyTable.[Key] \n");
                             if (ProductLangTextSearch)
                             {
                                 result.Append("    INNER JOIN " + tabName + " ON " + tabName + "." + langTextSearchQueryField + " = KeyTable.[Key] and " + tabName + ".intIDLanguage={CURRENTLANGUAGEID} \n");
@@ -1086,13 +1086,13 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
 
                         // Variants are searched through CoupledProduct, and a hit on a variant's
                         // text credits its main product. Hidden and forbidden variants are
-                        // excluded. fullTextTabIDTMP ensures this runs once per field list, even
+                        // excluded. variantSearchedFields ensures this runs once per field list, even
                         // when several table keys share it.
                         if (ProductLangTextSearch && FullTextSearchInGroup)
                         {
-                            if (!fullTextTabIDTMP.ContainsKey(tabValueToLower))
+                            if (!variantSearchedFields.ContainsKey(tabValueToLower))
                             {
-                                fullTextTabIDTMP.Add(tabValueToLower, true);
+                                variantSearchedFields.Add(tabValueToLower, true);
                                 if (result.Length > 0) result.Append(op + " -- hledani v textovem poli variant \n");
                                 // This replaces the multiplier from the table key, so variant text
                                 // hits are always weighted by 2.
@@ -1375,16 +1375,16 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         /// 
         /// </summary>
         /// <param name="rankField"></param>
-        /// <param name="tabValue"></param>
+        /// <param name="searchValue"></param>
         /// <param name="rankSetting"></param>
         /// <param name="searchPhrase">Celý výraz</param>
         /// <returns></returns>
-        private string getIncreasedRankFieldByProductName(string rankField, string tabValue, FulltextRankSetting rankSetting, string searchPhrase)
+        private string getIncreasedRankFieldByProductName(string rankField, string searchValue, FulltextRankSetting rankSetting, string searchPhrase)
         {
             string result = "";
             // The split is case-sensitive on " AND ", so " and " is not split. "kolo AND modre"
             // gives two terms.
-            string[] andSubexpressions = Regex.Split(tabValue, " AND ");
+            string[] andSubexpressions = Regex.Split(searchValue, " AND ");
 
             List<string> fieldValues = new List<string>();
 
@@ -1697,9 +1697,9 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
                     string[] knownTextExport = "strname;strdescription;enhanceddescription;strkeywords".Split(';');
                     foreach (string fieldName in fNames)
                     {
-                        bool exportedAllready = Array.IndexOf(knownTextExport, fieldName) != -1;
+                        bool exportedAlready = Array.IndexOf(knownTextExport, fieldName) != -1;
 
-                        if (!exportedAllready)
+                        if (!exportedAlready)
                         {
                             result = result + "," + fieldName;
                         }
@@ -1715,46 +1715,46 @@ namespace Quaretix.InShop.BusinessLayer.DynSql
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="tabValue"></param>
+        /// <param name="searchValue"></param>
         /// <returns></returns>
-        private static string getCatNumLikeSelect(string tabValue, FulltextRankSetting rankSetting)
+        private static string getCatNumLikeSelect(string searchValue, FulltextRankSetting rankSetting)
         {
-            string cleanValue = tabValue.Replace("*", "");
+            string cleanValue = searchValue.Replace("*", "");
 
             string rankField = getCatNumRankField(cleanValue, false);
 
-            string select = " Select intIDProductBase, " + rankField + " from ProductBase WHERE strCatalogueNumber LIKE " + WhereFilterValue.ToSqlValue(tabValue.Replace('*', '%'), "varchar", false) + "  \n";
+            string select = " Select intIDProductBase, " + rankField + " from ProductBase WHERE strCatalogueNumber LIKE " + WhereFilterValue.ToSqlValue(searchValue.Replace('*', '%'), "varchar", false) + "  \n";
             return select;
         }
 
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="tabValue"></param>
+        /// <param name="searchValue"></param>
         /// <returns></returns>
-        private static string getEANLikeSelect(string tabValue, FulltextRankSetting rankSetting)
+        private static string getEANLikeSelect(string searchValue, FulltextRankSetting rankSetting)
         {
             // Same as the catalogue search but over Product.strEAN. Products are returned through
             // their intIDProductBase.
-            string cleanValue = tabValue.Replace("*", "");
+            string cleanValue = searchValue.Replace("*", "");
             string rankField = getEANRankField(cleanValue, false, string.Empty);
 
-            string select = " Select intIDProductBase, " + rankField + " from Product WHERE strEAN LIKE " + WhereFilterValue.ToSqlValue(tabValue.Replace('*', '%'), "varchar", false) + "  \n";
+            string select = " Select intIDProductBase, " + rankField + " from Product WHERE strEAN LIKE " + WhereFilterValue.ToSqlValue(searchValue.Replace('*', '%'), "varchar", false) + "  \n";
             return select;
         }
 
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="tabValue"></param>
+        /// <param name="searchValue"></param>
         /// <returns></returns>
-        private static string getProductNoLikeSelect(string tabValue, FulltextRankSetting rankSetting)
+        private static string getProductNoLikeSelect(string searchValue, FulltextRankSetting rankSetting)
         {
-            string cleanValue = tabValue.Replace("*", "");
+            string cleanValue = searchValue.Replace("*", "");
             string rankField = getProductNoRankField(cleanValue, false, string.Empty);
 
 
-            string select = " Select intIDProductBase, " + rankField + " from Product WHERE strProductNo LIKE " + WhereFilterValue.ToSqlValue(tabValue.Replace('*', '%'), "varchar", false) + "  \n";
+            string select = " Select intIDProductBase, " + rankField + " from Product WHERE strProductNo LIKE " + WhereFilterValue.ToSqlValue(searchValue.Replace('*', '%'), "varchar", false) + "  \n";
             return select;
         }
 
